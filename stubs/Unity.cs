@@ -25,7 +25,8 @@ namespace UnityEngine
         {
             GameObject source = original as GameObject ?? (original as Component).gameObject;
             Dictionary<Object, Object> copies = new Dictionary<Object, Object>();
-            GameObject copy = source.Copy(copies);
+            source.Copy(copies);
+            GameObject copy = (GameObject)copies[source];
             foreach (Object made in copies.Values) made.Relink(copies);
             copy.transform.SetParent(parent);
             foreach (MonoBehaviour behaviour in copy.GetComponentsInChildren<MonoBehaviour>(true)) GameObject.Wake(behaviour);
@@ -108,14 +109,12 @@ namespace UnityEngine
             component.GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 ?.Invoke(component, null);
 
-        internal GameObject Copy(Dictionary<Object, Object> copies)
+        internal void Copy(Dictionary<Object, Object> copies)
         {
-            GameObject copy = (GameObject)Clone();
-            copies[this] = copy;
+            GameObject copy = (GameObject)(copies[this] = Clone());
             copy._components = _components.Select(component => (Component)(copies[component] = component.Clone())).ToList();
-            Transform copied = (Transform)copies[transform];
-            copied.children = transform.children.Select(child => child.gameObject.Copy(copies).transform).ToList();
-            return copy;
+            foreach (Transform child in transform.children) child.gameObject.Copy(copies);
+            ((Transform)copies[transform]).children = transform.children.Select(child => (Transform)copies[child]).ToList();
         }
     }
 
