@@ -41,7 +41,7 @@ public class MapTests
 
         world.Map.m_mode = Minimap.MapMode.Large;
         world.Frames(1);
-        Assert.Equal("ShipPins Options, ShipPins options arrow", world.Rows);
+        Assert.Equal("ShipPins Options", world.Rows);
         world.Options.onClick.Invoke();
         Toggle[] switches = world.Map.m_largeRoot.GetComponentsInChildren<Toggle>(false)
             .Where(toggle => toggle.name.StartsWith("ShipPins")).ToArray();
@@ -60,7 +60,7 @@ public class MapTests
         Assert.False(world.Options.gameObject.activeSelf);
         world.Map.m_mode = Minimap.MapMode.Large;
         world.Frames(1);
-        Assert.Equal("ShipPins Options, ShipPins options arrow", world.Rows);
+        Assert.Equal("ShipPins Options", world.Rows);
         Chainloader.PluginInfos[Plugin.ModGuid].Instance.Config.Bind("Map", "ShowMapToggles", true, "").Value = false;
         world.Frames(1);
         Assert.Equal("", world.Rows);
