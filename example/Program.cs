@@ -65,7 +65,7 @@ public class World
     // The large map's options header, and the rows of ShipPins that it shows.
     public Button Options => Map.m_largeRoot.GetComponentsInChildren<Button>(true).FirstOrDefault();
     public string Rows => string.Join(", ", Map.m_largeRoot.GetComponentsInChildren<Image>(false)
-        .Where(row => row.name.StartsWith("ShipPins") && row.gameObject.activeInHierarchy).Select(row => row.name));
+        .Where(row => row.name.StartsWith("ShipPins")).Select(row => row.name));
 }
 
 public static class Program

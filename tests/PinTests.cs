@@ -8,7 +8,7 @@ using Xunit;
 
 public class PinTests
 {
-    private const string EveryKind = "Raft (-700, 100), Karve (-500, 100), Longship (-300, 100), Cart (-100, 100), " +
+    internal const string EveryKind = "Raft (-700, 100), Karve (-500, 100), Longship (-300, 100), Cart (-100, 100), " +
                                      "Catapult (100, 100), Trader's Cog (300, 100), HayWagon (500, 100)";
 
     private static ConfigEntry<bool> Setting(string section, string key) =>
