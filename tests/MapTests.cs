@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Bootstrap;
 using ShipPins;
 using TMPro;
 using UnityEngine.UI;
@@ -23,7 +22,7 @@ public class MapTests
         Assert.True(karve.m_NamePinData.PinNameText.enabled);
         Assert.False(raft.m_NamePinData.PinNameText.enabled);
 
-        Chainloader.PluginInfos[Plugin.ModGuid].Instance.Config.Bind("Map", "HideOverlappingLabels", true, "").Value = false;
+        PinTests.Setting("Map", "HideOverlappingLabels").Value = false;
         world.Map.m_mode = Minimap.MapMode.Large;
         world.Frames(1);
         Assert.Equal(72f, karve.m_uiElement.sizeDelta.x);
@@ -50,7 +49,7 @@ public class MapTests
 
         // Switched off, the vanilla ships lose their pins on the next frame, without waiting out UpdateSeconds.
         switches[0].isOn = false;
-        Assert.False(Chainloader.PluginInfos[Plugin.ModGuid].Instance.Config.Bind("Map", "ShowVanillaShips", true, "").Value);
+        Assert.False(PinTests.Setting("Map", "ShowVanillaShips").Value);
         world.Frames(1);
         Assert.Equal("Cart (-100, 100), Catapult (100, 100), Trader's Cog (300, 100), HayWagon (500, 100)", world.Pins);
 
@@ -61,7 +60,7 @@ public class MapTests
         world.Map.m_mode = Minimap.MapMode.Large;
         world.Frames(1);
         Assert.Equal("ShipPins Options", world.Rows);
-        Chainloader.PluginInfos[Plugin.ModGuid].Instance.Config.Bind("Map", "ShowMapToggles", true, "").Value = false;
+        PinTests.Setting("Map", "ShowMapToggles").Value = false;
         world.Frames(1);
         Assert.Equal("", world.Rows);
     }

@@ -11,7 +11,8 @@ public class PinTests
     internal const string EveryKind = "Raft (-700, 100), Karve (-500, 100), Longship (-300, 100), Cart (-100, 100), " +
                                      "Catapult (100, 100), Trader's Cog (300, 100), HayWagon (500, 100)";
 
-    private static ConfigEntry<bool> Setting(string section, string key) =>
+    // The plug-in's own entry of a setting: binding it again returns that.
+    internal static ConfigEntry<bool> Setting(string section, string key) =>
         Chainloader.PluginInfos[Plugin.ModGuid].Instance.Config.Bind(section, key, false, "");
 
     [Fact]

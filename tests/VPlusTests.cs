@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Bootstrap;
 using ShipPins;
 using ValheimPlus;
 using Xunit;
@@ -24,7 +23,7 @@ public class VPlusTests
         Assert.Contains("ShipPins 1.2.0 loaded, pinning every ship and cart in place of V+'s boat and cart pins",
             Isolated.Console.ToString());
 
-        Chainloader.PluginInfos[Plugin.ModGuid].Instance.Config.Bind("General", "Enabled", false, "").Value = false;
+        PinTests.Setting("General", "Enabled").Value = false;
         world.Frames(1);
         Assert.Equal(VanillaPins, world.Pins);
     }
