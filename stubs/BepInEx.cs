@@ -42,7 +42,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -78,7 +77,7 @@ namespace BepInEx.Bootstrap
                 Type next = waiting.First(plugin => !plugin.GetCustomAttributes<BepInDependency>().Any(
                     dependency => waiting.Any(other => Guid(other) == dependency.DependencyGUID)));
                 waiting.Remove(next);
-                PluginInfo info = new PluginInfo { Metadata = next.GetCustomAttribute<BepInPlugin>() };
+                PluginInfo info = new PluginInfo();
                 PluginInfos[Guid(next)] = info;
                 info.Instance = (BaseUnityPlugin)_manager.AddComponent(next);
             }

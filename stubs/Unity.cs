@@ -145,7 +145,7 @@ namespace UnityEngine
 
         public Vector3 localPosition { get; set; }
 
-        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform parent => _parent;
 
         public Vector3 position
         {
@@ -205,8 +205,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
     }
 
