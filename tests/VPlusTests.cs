@@ -1,5 +1,7 @@
 using BepInEx;
 using ShipPins;
+using TMPro;
+using UnityEngine;
 using ValheimPlus;
 using Xunit;
 
@@ -25,6 +27,18 @@ public class VPlusTests
 
         PinTests.Setting("General", "Enabled").Value = false;
         world.Frames(1);
+        Assert.Equal(VanillaPins, world.Pins);
+    }
+
+    [Fact]
+    public void VPlusPinsComeBackWhenShipPinsFails()
+    {
+        if (Isolated.Elsewhere(this)) return;
+        World world = new World(typeof(Plugin), typeof(ValheimPlusPlugin));
+        world.AddEveryPrefab();
+        // Without the public-position label, the options menu that ShipPins copies from it fails to build.
+        Object.Destroy(world.Map.m_largeRoot.GetComponentInChildren<TMP_Text>(true).gameObject);
+        world.Frames(2);
         Assert.Equal(VanillaPins, world.Pins);
     }
 
