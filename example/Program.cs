@@ -55,9 +55,10 @@ public class World
     public ZDO Add(string prefab, float x, float z) =>
         ZDOMan.instance.CreateNewZDO(new Vector3(x, 0, z), prefab.GetStableHashCode());
 
-    public void Frames(int count, float dt = 0.5f)
+    // Frames of half a second each.
+    public void Frames(int count)
     {
-        for (int i = 0; i < count; i++) Map.Update(dt);
+        for (int i = 0; i < count; i++) Map.Update(0.5f);
     }
 
     public string Pins => string.Join(", ", Map.m_pins.Select(pin => $"{pin.m_name} ({pin.m_pos.x:0}, {pin.m_pos.z:0})"));
@@ -91,7 +92,7 @@ public static class Program
             Console.WriteLine($"{pin.m_name}: size {pin.m_uiElement.sizeDelta.x:0.#}, name " +
                 (pin.m_NamePinData.PinNameText.enabled ? "shown" : "hidden"));
         Console.WriteLine("large map: " + world.Rows);
-        world.Options?.onClick.Invoke();
+        world.Options.onClick.Invoke();
         Console.WriteLine("after a click on the options: " + world.Rows);
     }
 }
