@@ -470,9 +470,9 @@ namespace ShipPins
         {
             Vector3 at = zdo.GetPosition();
             bool gone = Pins.TryGetValue(zdo, out Minimap.PinData pin);
-            // The steered ship is matched by position, not by identity: a ZDO within 0.01 units of
-            // the steered ship's transform counts as that ship.
-            if (steered && Vector3.Distance(steered.transform.position, at) < 0.01f)
+            // The steered ship is matched by its ZDO, as its synced position lags its transform.
+            ZNetView view = steered ? steered.GetComponent<ZNetView>() : null;
+            if (view && view.GetZDO() == zdo)
             {
                 // The steered ship has no pin of its own; it comes back when the player lets go.
                 if (gone)

@@ -217,12 +217,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-
-        public static float Distance(Vector3 a, Vector3 b)
-        {
-            Vector3 d = a - b;
-            return (float)Math.Sqrt(d.x * d.x + d.y * d.y + d.z * d.z);
-        }
     }
 
     public struct Rect

@@ -77,6 +77,10 @@ public class PinTests
         world.Player.m_controlledShip = ZNetScene.instance.CreateObject(karve).GetComponent<Ship>();
         world.Frames(4);
         Assert.Equal("Raft (300, 0)", world.Pins);
+        // The steered ship sails ahead of its synced position, and still has no pin.
+        world.Player.m_controlledShip.transform.position = new Vector3(2, 0, 0);
+        world.Frames(4);
+        Assert.Equal("Raft (300, 0)", world.Pins);
 
         world.Player.m_controlledShip = null;
         world.Frames(4);
