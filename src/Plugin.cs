@@ -469,22 +469,21 @@ namespace ShipPins
         private static void Pin(Minimap map, Ship steered, ZDO zdo, Kind kind)
         {
             Vector3 at = zdo.GetPosition();
-            bool gone = Pins.TryGetValue(zdo, out Minimap.PinData pin);
+            bool pinned = Pins.TryGetValue(zdo, out Minimap.PinData pin);
             // The steered ship is matched by its ZDO, as its synced position lags its transform.
             ZNetView view = steered ? steered.GetComponent<ZNetView>() : null;
             if (view && view.GetZDO() == zdo)
             {
                 // The steered ship has no pin of its own; it comes back when the player lets go.
-                if (gone)
+                if (pinned)
                 {
                     map.RemovePin(pin);
                     Pins.Remove(zdo);
                 }
                 return;
             }
-            // Here the flag means a pin already exists, so only its position is updated and no pin
-            // is added again.
-            if (gone) { pin.m_pos = at; return; }
+            // A pin that already exists only has its position updated, so no pin is added again.
+            if (pinned) { pin.m_pos = at; return; }
             pin = map.AddPin(at, Minimap.PinType.Death, kind.Label, false, false);
             // The kind's icon replaces the default icon only when the prefab's Piece has one.
             if (kind.Icon) pin.m_icon = kind.Icon;
