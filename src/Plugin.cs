@@ -521,20 +521,20 @@ namespace ShipPins
                 {
                     name.anchoredPosition = pin.m_uiElement.anchoredPosition + new Vector2(0, -lift);
                     TMP_Text text = pin.m_NamePinData?.PinNameText;
-                    if (name && text)
+                    if (text)
                     {
                         bool keep = true;
                         if (_hideOverlappingLabels.Value && name.gameObject.activeInHierarchy)
                         {
-                            RectTransform icon = text.rectTransform;
+                            RectTransform label = text.rectTransform;
                             // The label's centre and half size are mapped into the name's parent
                             // space, so all rectangles in LabelRects share one coordinate space.
-                            Vector3 at = name.parent.InverseTransformPoint(icon.TransformPoint(icon.rect.center));
+                            Vector3 at = name.parent.InverseTransformPoint(label.TransformPoint(label.rect.center));
                             // The width is capped at the text rect, so a long name is measured
                             // only as wide as its box.
-                            float width = Math.Min(text.preferredWidth, icon.rect.width);
+                            float width = Math.Min(text.preferredWidth, label.rect.width);
                             Vector3 half = name.parent.InverseTransformVector(
-                                icon.TransformVector(new Vector3(width, icon.rect.height, 0))) * 0.5f;
+                                label.TransformVector(new Vector3(width, label.rect.height, 0))) * 0.5f;
                             float gap = size * NameGap;
                             // Each rectangle is padded by the gap on every side, so labels that
                             // nearly touch also count as overlapping.
