@@ -580,11 +580,11 @@ namespace ShipPins
             // Start above the shared map hint when there is one
             Bounds panel = RectTransformUtility.CalculateRelativeRectTransformBounds(template.parent, template);
             float top = panel.max.y;
-            GameObject survey = SharedMapHint(map);
+            GameObject hint = SharedMapHint(map);
             // The rows start above whichever is higher, the public position panel or the shared
             // map hint.
-            if (survey) top = Math.Max(top,
-                RectTransformUtility.CalculateRelativeRectTransformBounds(template.parent, survey.transform).max.y);
+            if (hint) top = Math.Max(top,
+                RectTransformUtility.CalculateRelativeRectTransformBounds(template.parent, hint.transform).max.y);
             float height = template.rect.height;
 
             // The options header, a clone of the public position row with its toggle hidden.
@@ -630,11 +630,11 @@ namespace ShipPins
                 new Vector2(0, height + RowGap);
             _optionsPanel.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical,
                 OptionsHeight(_shows.Length, height));
-            Toggle optionsGroup = _optionsPanel.GetComponentInChildren<Toggle>(true);
+            Toggle panelSwitch = _optionsPanel.GetComponentInChildren<Toggle>(true);
             // The panel's own cloned toggle is cut loose from the public position handlers and
             // hidden in the same way.
-            optionsGroup.onValueChanged = new Toggle.ToggleEvent();
-            optionsGroup.gameObject.SetActive(false);
+            panelSwitch.onValueChanged = new Toggle.ToggleEvent();
+            panelSwitch.gameObject.SetActive(false);
             _optionsOpen = false; // collapsed when made
             _switches = new Toggle[_shows.Length];
             _switchRows = new RectTransform[_shows.Length];
