@@ -359,7 +359,7 @@ namespace ShipPins
                 // caps how many sectors are walked. With 2000 units and only empty sectors, one
                 // frame reads at most 2000 sectors. A sector's list is always read whole, so one
                 // busy sector can take the budget below zero.
-                left--; // the sector lookup itself
+                left--;
                 if (list == null) continue;
                 left -= list.Count;
                 foreach (ZDO zdo in list)
@@ -644,21 +644,21 @@ namespace ShipPins
                 row.name = "ShipPins " + CategoryLabels[i];
                 row.anchoredPosition = new Vector2(0, RowOffset(i, _shows.Length, 0, 0, height));
                 // The row's border image is turned off so each row does not draw its own frame.
-                row.GetComponent<Image>().enabled = false; // its border would line every row
+                row.GetComponent<Image>().enabled = false;
                 Toggle toggle = row.GetComponentInChildren<Toggle>(true);
                 toggle.name = "ShipPins " + CategoryLabels[i];
                 toggle.onValueChanged = new Toggle.ToggleEvent(); // the clone still carries the Public one
                 SetLabel(toggle.gameObject, CategoryLabels[i]);
                 // isOn is set before the listener is added, so setting the first value does not
                 // write the config or reset the timer.
-                toggle.isOn = _shows[i].Value; // before the handler attaches
+                toggle.isOn = _shows[i].Value;
                 int index = i;
                 toggle.onValueChanged.AddListener(on =>
                 {
                     _shows[index].Value = on;
                     // A changed toggle makes the next update call Move, which pins or unpins that
                     // category at once.
-                    _timer = float.MaxValue; // move right away, not after the interval
+                    _timer = float.MaxValue;
                 });
                 _switches[i] = toggle;
                 _switchRows[i] = row;
